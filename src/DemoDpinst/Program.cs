@@ -187,9 +187,7 @@ namespace DemoDpinst
                 string t = args[i];
                 if (MatchOption(t, REGEX_INSTALL))
                 {
-                    // Dictionary.Add throws on a duplicate key, so passing the quiet switch twice
-                    // ends in the fatal-error path.
-                    _cliOptions.Add(OPTION_INSTALL, string.Empty);
+                    _cliOptions[OPTION_INSTALL] = string.Empty;
                     
                 }
             }

@@ -59,6 +59,7 @@ namespace Torritix.CommandUpdate.Tests
             Assert.Throws<ArgumentException>(() => _registry.RegKeyExists(" "));
             Assert.Throws<SystemException>(() => _registry.GetRegSubKeys(_key + @"\Missing"));
             Assert.Throws<SystemException>(() => _registry.GetRegKeyValues(_key + @"\Missing"));
+            Assert.Throws<SystemException>(() => _registry.GetRegValueType(_key + @"\Missing\Name"));
         }
     }
 }

@@ -317,9 +317,8 @@ namespace Torritix.CommandUpdate.Utilities
                 }
                 else
                 {
-                    // The key is opened with write access although only names are read, so a key
-                    // the process cannot write to also lands in the "invalid" exception below.
-                    using (RegistryKey inKey = hiveRoot.OpenSubKey(keyLoc.Key, true))
+                    // Opened read-only, as only names are read.
+                    using (RegistryKey inKey = hiveRoot.OpenSubKey(keyLoc.Key, false))
                     {
                         // Unlike the value readers, a missing key here throws instead of returning
                         // an empty list.
@@ -353,8 +352,8 @@ namespace Torritix.CommandUpdate.Utilities
                 }
                 else
                 {
-                    // Same write-access open and missing-key exception as GetRegSubKeys.
-                    using (RegistryKey inKey = hiveRoot.OpenSubKey(keyLoc.Key, true))
+                    // Same read-only open and missing-key exception as GetRegSubKeys.
+                    using (RegistryKey inKey = hiveRoot.OpenSubKey(keyLoc.Key, false))
                     {
                         if (inKey == null)
                         {
@@ -405,11 +404,14 @@ namespace Torritix.CommandUpdate.Utilities
                 }
                 else
                 {
-                    // A missing key yields null here, so the GetValueKind call below then throws
-                    // NullReferenceException rather than reporting a missing key.
+                    // Opened read-only; a missing key throws the same exception as GetRegSubKeys.
                     using (RegistryKey key = hiveRoot.OpenSubKey(regLoc.Key,
-                                                    true))
+                                                    false))
                     {
+                        if (key == null)
+                        {
+                            throw new SystemException("Registry Key Path Invalid");
+                        }
                         return key.GetValueKind(regLoc.Value);
                     }
                 } //key deref
