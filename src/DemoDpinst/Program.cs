@@ -94,18 +94,15 @@ namespace DemoDpinst
                                 WriteToLog(dpInstLog, string.Format("DDPI1: Some drivers could not be installed. Exit Code:{0}", _exitCode.ToString()));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
-                                    int failed = iter.DriversInstallResult.FailedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI2: Number of packages Failed to install: {0}", failed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI2: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
                                 }
                                 if (iter.DriversInstallResult.CopiedPackages > 0)
                                 {
-                                    int copied = iter.DriversInstallResult.CopiedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI3: Number of packages copied but not installed: {0}", copied));
+                                    WriteToLog(dpInstLog, string.Format("DDPI3: Number of packages copied but not installed: {0}", iter.DriversInstallResult.CopiedPackages));
                                 }
                                 if (iter.DriversInstallResult.InstalledPackages > 0)
                                 {
-                                    int installed = iter.DriversInstallResult.InstalledPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI4: Number of packages installed: {0}", installed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI4: Number of packages installed: {0}", iter.DriversInstallResult.InstalledPackages));
                                 }
                             }
                             else if (iter.DriversInstallResult.DriverInstallState == (byte)FailedOrRestart.SystemRestartRequired1 ||
@@ -115,18 +112,15 @@ namespace DemoDpinst
                                 WriteToLog(dpInstLog, string.Format("DDPI5: A computer restart is required to complete the installation. Exit Code:{0}", _exitCode.ToString()));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
-                                    int failed = iter.DriversInstallResult.FailedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI6: Number of packages Failed to install: {0}", failed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI6: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
                                 }
                                 if (iter.DriversInstallResult.CopiedPackages > 0)
                                 {
-                                    int copied = iter.DriversInstallResult.CopiedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI7: Number of packages copied but not installed: {0}", copied));
+                                    WriteToLog(dpInstLog, string.Format("DDPI7: Number of packages copied but not installed: {0}", iter.DriversInstallResult.CopiedPackages));
                                 }
                                 if (iter.DriversInstallResult.InstalledPackages > 0)
                                 {
-                                    int installed = iter.DriversInstallResult.InstalledPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI8: Number of packages installed: {0}", installed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI8: Number of packages installed: {0}", iter.DriversInstallResult.InstalledPackages));
                                 }
                             }
                             else
@@ -134,18 +128,15 @@ namespace DemoDpinst
                                 WriteToLog(dpInstLog, string.Format("DDPI9: Exit Code:{0}", _exitCode.ToString()));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
-                                    int failed = iter.DriversInstallResult.FailedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI10: Number of packages Failed to install: {0}", failed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI10: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
                                 }
                                 if (iter.DriversInstallResult.CopiedPackages > 0)
                                 {
-                                    int copied = iter.DriversInstallResult.CopiedPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI11: Number of packages copied but not installed: {0}", copied));
+                                    WriteToLog(dpInstLog, string.Format("DDPI11: Number of packages copied but not installed: {0}", iter.DriversInstallResult.CopiedPackages));
                                 }
                                 if (iter.DriversInstallResult.InstalledPackages > 0)
                                 {
-                                    int installed = iter.DriversInstallResult.InstalledPackages;
-                                    WriteToLog(dpInstLog, string.Format("DDPI12: Number of packages installed: {0}", installed));
+                                    WriteToLog(dpInstLog, string.Format("DDPI12: Number of packages installed: {0}", iter.DriversInstallResult.InstalledPackages));
                                 }
                             }
 
@@ -184,8 +175,7 @@ namespace DemoDpinst
         {
             for (int i = 0; i < args.Length; i++)
             {
-                string t = args[i];
-                if (MatchOption(t, REGEX_INSTALL))
+                if (MatchOption(args[i], REGEX_INSTALL))
                 {
                     _cliOptions[OPTION_INSTALL] = string.Empty;
                     
@@ -230,14 +220,12 @@ namespace DemoDpinst
         /// </summary>
         private static int GenerateExitCode(DriverInstallResult result)
         {
-            int exitCode = 0;
             byte[] temp = new byte[DPInstReturnCodes.DataSize];
             temp[DPInstReturnCodes.DriverPkgInstalled] = result.InstalledPackages;
             temp[DPInstReturnCodes.DriverPkgsCopied] = result.CopiedPackages;
             temp[DPInstReturnCodes.DriverPkgFailed] = result.FailedPackages;
             temp[DPInstReturnCodes.DriverPkgFailedInstallOrRestart] = result.DriverInstallState;
-            exitCode = BitConverter.ToInt32(temp, 0);
-            return exitCode;
+            return BitConverter.ToInt32(temp, 0);
         }
     }
 }
