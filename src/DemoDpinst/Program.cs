@@ -91,7 +91,7 @@ namespace DemoDpinst
                             if (iter.DriversInstallResult.DriverInstallState == (byte)FailedOrRestart.DriverPkgFailedToInstall)
                             {
                                 //Some drivers could not be installed.
-                                WriteToLog(dpInstLog, string.Format("DDPI1: Some drivers could not be installed. Exit Code:{0}", _exitCode.ToString()));
+                                WriteToLog(dpInstLog, string.Format("DDPI1: Some drivers could not be installed. Exit Code:{0}", _exitCode));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
                                     WriteToLog(dpInstLog, string.Format("DDPI2: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
@@ -109,7 +109,7 @@ namespace DemoDpinst
                                     iter.DriversInstallResult.DriverInstallState == (byte)FailedOrRestart.SystemRestartRequired2)
                             {
                                 // A system restart is required to complete installation of some drivers.
-                                WriteToLog(dpInstLog, string.Format("DDPI5: A computer restart is required to complete the installation. Exit Code:{0}", _exitCode.ToString()));
+                                WriteToLog(dpInstLog, string.Format("DDPI5: A computer restart is required to complete the installation. Exit Code:{0}", _exitCode));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
                                     WriteToLog(dpInstLog, string.Format("DDPI6: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
@@ -125,7 +125,7 @@ namespace DemoDpinst
                             }
                             else
                             {
-                                WriteToLog(dpInstLog, string.Format("DDPI9: Exit Code:{0}", _exitCode.ToString()));
+                                WriteToLog(dpInstLog, string.Format("DDPI9: Exit Code:{0}", _exitCode));
                                 if (iter.DriversInstallResult.FailedPackages > 0)
                                 {
                                     WriteToLog(dpInstLog, string.Format("DDPI10: Number of packages Failed to install: {0}", iter.DriversInstallResult.FailedPackages));
@@ -151,7 +151,7 @@ namespace DemoDpinst
                         }
                         else
                         {
-                            WriteToLog(dpInstLog, string.Format("DDPI14: Configuration data empty"));
+                            WriteToLog(dpInstLog, "DDPI14: Configuration data empty");
                             Environment.Exit(EXITCODE_FAILED);
                         }
                     }
